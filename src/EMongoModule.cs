@@ -53,6 +53,9 @@ public class EMongoModule : EModule
     /// </summary>
     public override void Initialize()
     {
+        // Registers EMongoCommandExecutor<TContext> and the module's other ITransientDependency classes.
+        IocManager.RegisterAssemblyByConvention(Assembly.GetExecutingAssembly());
+
         IEMongoConfiguration configuration = IocManager.Resolve<IEMongoConfiguration>();
         // Configuration may already hold contexts added by other modules, so the empty check comes
         // after discovery.
