@@ -5,14 +5,6 @@ namespace BribeVik.Framework.MongoDB.Tests;
 /// <summary>Context construction, which resolves the connection and database without a server.</summary>
 public class ContextTests
 {
-    public class NamedContext : EMongoDbContext
-    {
-        public NamedContext(string connectionStringName)
-            : base(connectionStringName)
-        {
-        }
-    }
-
     [EConnectionStringName("Both")]
     public class AttributedContext : EMongoDbContext
     {
@@ -21,7 +13,7 @@ public class ContextTests
     [Fact]
     public void ConnectionNameAndDatabaseResolve()
     {
-        NamedContext named = new NamedContext(" FromUrl ");
+        TestMongoContext named = new TestMongoContext(" FromUrl ");
         AttributedContext attributed = new AttributedContext();
         TestMongoContext plain = new TestMongoContext();
 
@@ -33,7 +25,7 @@ public class ContextTests
     [Fact]
     public void MissingConnectionOrDatabaseThrows()
     {
-        Assert.Throws<EException>(() => new NamedContext("Absent"));
-        Assert.Throws<EException>(() => new NamedContext("NoDatabase"));
+        Assert.Throws<EException>(() => new TestMongoContext("Absent"));
+        Assert.Throws<EException>(() => new TestMongoContext("NoDatabase"));
     }
 }

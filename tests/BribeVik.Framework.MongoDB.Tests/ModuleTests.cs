@@ -33,18 +33,6 @@ public class ModuleTests
         }
     }
 
-    public class NamedContext : EMongoDbContext
-    {
-        public NamedContext()
-        {
-        }
-
-        public NamedContext(string connectionStringName)
-            : base(connectionStringName)
-        {
-        }
-    }
-
     public class BadContext : EMongoDbContext
     {
         public BadContext(int port)
@@ -84,10 +72,10 @@ public class ModuleTests
     [Fact]
     public void StartupRegistersContextsRepositoriesAndExecutor()
     {
-        IIocManager iocManager = Start(Stream.Null, configuration => configuration.AddContext(typeof(NamedContext), "FromUrl"));
+        // Discovery finds the same context again; the name given in PreInitialize is kept.
+        IIocManager iocManager = Start(Stream.Null, configuration => configuration.AddContext(typeof(TestMongoContext), "Both"));
 
-        Assert.Same(iocManager.Resolve<TestMongoContext>(), iocManager.Resolve<TestMongoContext>());
-        Assert.Equal("FromUrl", iocManager.Resolve<NamedContext>().ConnectionStringName);
+        Assert.Equal("Both", Assert.Single(iocManager.IocContainer.ResolveAll<TestMongoContext>()).ConnectionStringName);
         Assert.NotNull(iocManager.Resolve<IMongoRepository<Product>>());
         Assert.Contains("Number_1", IndexNames(iocManager.Resolve<EMongoCommandExecutor<TestMongoContext>>(), "orders"));
         Assert.Throws<EException>(() => Start(Stream.Null, configuration => configuration.AddContext(typeof(BadContext))));

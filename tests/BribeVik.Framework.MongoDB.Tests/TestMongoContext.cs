@@ -9,6 +9,15 @@ namespace BribeVik.Framework.MongoDB.Tests;
 [EMongoEntityNamespace("BribeVik.Framework.MongoDB.Tests.Models")]
 public class TestMongoContext : EMongoDbContext
 {
+    public TestMongoContext()
+    {
+    }
+
+    public TestMongoContext(string connectionStringName)
+        : base(connectionStringName)
+    {
+    }
+
     protected override void OnConfiguringIndexes(EMongoIndexBuilder builder)
     {
         builder.On<Order>(x => x.Tag, x => x.Amount, x => x.Tag);
