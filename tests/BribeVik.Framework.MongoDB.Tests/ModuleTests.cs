@@ -63,7 +63,7 @@ public class ModuleTests
         return iocManager;
     }
 
-    private static string[] IndexNames(EMongoCommandExecutor<TestMongoContext> executor, string collection)
+    internal static string[] IndexNames(EMongoCommandExecutor<TestMongoContext> executor, string collection)
     {
         BsonDocument indexes = executor.RunCommand($"{{ listIndexes: '{collection}' }}");
         return indexes["cursor"]["firstBatch"].AsBsonArray.Select(index => index["name"].AsString).ToArray();

@@ -40,9 +40,7 @@ public class ServerTests
     {
         Assert.Equal(2, _context.EnsureIndexes());
         Assert.Equal(2, _context.EnsureIndexes());
-        BsonDocument indexes = _executor.RunCommand("{ listIndexes: 'orders' }");
-        Assert.Equal(new[] { "_id_", "Tag_1_Amount_1", "Number_1" },
-            indexes["cursor"]["firstBatch"].AsBsonArray.Select(index => index["name"].AsString));
+        Assert.Equal(new[] { "_id_", "Tag_1_Amount_1", "Number_1" }, ModuleTests.IndexNames(_executor, "orders"));
 
         string number = Guid.NewGuid().ToString();
         _context.Collection<Order>().InsertOne(new Order { Id = Guid.NewGuid(), Number = number });
