@@ -1,6 +1,4 @@
 // Stand-in for the framework core: type discovery over the loaded assemblies.
-using System.Reflection;
-
 namespace BribeVik.Framework.Reflection;
 
 /// <summary>类型发现器。</summary>
@@ -18,21 +16,8 @@ public class TypeFinder : ITypeFinder
     {
         return AppDomain.CurrentDomain.GetAssemblies()
             .Where(assembly => !assembly.IsDynamic)
-            .SelectMany(GetTypes)
+            .SelectMany(assembly => assembly.GetTypes())
             .Where(predicate)
             .ToArray();
-    }
-
-    /// <summary>取程序集的类型；部分类型加载失败时保留能加载的那些。</summary>
-    private static IEnumerable<Type> GetTypes(Assembly assembly)
-    {
-        try
-        {
-            return assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException exception)
-        {
-            return exception.Types.Where(type => type != null);
-        }
     }
 }
