@@ -49,7 +49,7 @@ public sealed class EMongoIndexBuilder
     }
 
     /// <summary>
-    /// 把索引字段表达式解析成属性名（剥掉值类型装箱产生的 <c>Convert</c> 包装）。
+    /// 把索引字段表达式解析成属性名（剥掉值类型装箱产生的 <c>Convert</c> 包装；嵌套访问解析为点分路径）。
     /// </summary>
     /// <exception cref="EException">表达式不是简单成员访问（如写了方法调用或常量）。</exception>
     private static string ResolveFieldName<TEntity>(Expression<Func<TEntity, object>> field)
@@ -62,11 +62,17 @@ public sealed class EMongoIndexBuilder
             body = convert.Operand;
         }
 
-        // A nested access like x.Address.City is also a MemberExpression and yields only "City",
-        // not a dotted path.
+        // A nested access like x.Address.City yields the dotted path "Address.City".
         if (body is MemberExpression member)
         {
-            return member.Member.Name;
+            string path = member.Member.Name;
+            while (member.Expression is MemberExpression parent)
+            {
+                member = parent;
+                path = member.Member.Name + "." + path;
+            }
+
+            return path;
         }
 
         throw new EException($"索引字段表达式「{field}」无法解析为属性名 —— 请写成 x =&gt; x.属性名 的形式。");

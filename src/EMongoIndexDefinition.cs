@@ -8,7 +8,7 @@ public sealed class EMongoIndexDefinition
     /// <summary>索引所在的实体类型（即所在集合对应的实体）。</summary>
     public Type EntityType { get; }
 
-    /// <summary>构成索引的字段名（CLR 属性名，即文档字段名），按建索引顺序排列。</summary>
+    /// <summary>构成索引的字段名（CLR 属性名或嵌套的点分路径，即文档字段名），按建索引顺序排列。</summary>
     public IReadOnlyList<string> FieldNames { get; }
 
     /// <summary>索引是否唯一（唯一索引同时给出写入去重与查询提示）。</summary>

@@ -32,7 +32,7 @@ function cursor(db, name, batch) {
 }
 
 function uniqueKey(doc, index) {
-  return Buffer.from(BSON.serialize({ k: Object.keys(index.key).map((field) => doc[field] ?? null) })).toString('hex');
+  return Buffer.from(BSON.serialize({ k: Object.keys(index.key).map((field) => field.split('.').reduce((value, part) => value?.[part], doc) ?? null) })).toString('hex');
 }
 
 // The index a document would break, ignoring the document it replaces.

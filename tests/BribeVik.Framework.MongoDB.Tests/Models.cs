@@ -13,4 +13,11 @@ public class Order : Entity
     public string Number { get; set; }
 
     public int Amount { get; set; }
+
+    public Address Ship { get; set; }
+
+    public class Address
+    {
+        public string City { get; set; }
+    }
 }

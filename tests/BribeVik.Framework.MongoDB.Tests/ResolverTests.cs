@@ -81,7 +81,7 @@ public class ResolverTests
     {
         IReadOnlyList<EMongoIndexDefinition> definitions = new TestMongoContext().GetIndexDefinitions();
 
-        Assert.Equal(new[] { "Order(Tag, Amount)", "Order(Number) 唯一" }, definitions.Select(definition => definition.ToString()));
+        Assert.Equal(new[] { "Order(Tag, Amount)", "Order(Number) 唯一", "Order(Ship.City)" }, definitions.Select(definition => definition.ToString()));
         Assert.Throws<EException>(() => new BadIndexContext().GetIndexDefinitions());
     }
 }

@@ -38,9 +38,9 @@ public class ServerTests
     [Fact]
     public void EnsureIndexesCreatesDeclaredIndexesAgainHarmlessly()
     {
-        Assert.Equal(2, _context.EnsureIndexes());
-        Assert.Equal(2, _context.EnsureIndexes());
-        Assert.Equal(new[] { "_id_", "Tag_1_Amount_1", "Number_1" }, ModuleTests.IndexNames(_executor, "orders"));
+        Assert.Equal(3, _context.EnsureIndexes());
+        Assert.Equal(3, _context.EnsureIndexes());
+        Assert.Equal(new[] { "_id_", "Tag_1_Amount_1", "Number_1", "Ship.City_1" }, ModuleTests.IndexNames(_executor, "orders"));
 
         string number = Guid.NewGuid().ToString();
         _context.Collection<Order>().InsertOne(new Order { Id = Guid.NewGuid(), Number = number });

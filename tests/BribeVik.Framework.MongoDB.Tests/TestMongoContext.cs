@@ -22,5 +22,6 @@ public class TestMongoContext : EMongoDbContext
     {
         builder.On<Order>(x => x.Tag, x => x.Amount, x => x.Tag);
         builder.On<Order>(true, x => x.Number);
+        builder.On<Order>(x => x.Ship.City);
     }
 }
